@@ -1,0 +1,6 @@
+using BravaVex.Core.Protocol;
+
+namespace BravaVex.Core.Client;
+
+/// <summary>A table record ready for upload: encoded payload + referenced record identities.</summary>
+public sealed record LocalRecord(byte[] Payload, RecordKey[] Refs);
