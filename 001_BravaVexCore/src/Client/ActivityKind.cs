@@ -5,6 +5,8 @@ namespace BravaVex.Core.Client;
 /// </summary>
 public enum ActivityKind
 {
+    /// <summary>Your own action: kept in the log, not announced.</summary>
+    You,
     Info,
     Warning,
     Error,

@@ -14,4 +14,10 @@ public enum ApplyResult
     /// Distinct from <see cref="Skipped"/>.
     /// </summary>
     KeptLocal,
+
+    /// <summary>The change couldn't be written; the record is left as it was.</summary>
+    Failed,
+
+    /// <summary>Not written yet (a deletion the document refused for now): applied again on a later tick.</summary>
+    DeferredRetry,
 }

@@ -64,6 +64,9 @@ internal sealed class ReplicaEngine
 
     private readonly HashSet<RecordKey> _dirty = new();
 
+    /// <summary>Changes the document couldn't take yet (<see cref="ApplyResult.DeferredRetry"/>), applied again on a later tick.</summary>
+    private readonly Dictionary<RecordKey, Change> _deferred = new();
+
     /// <summary>True once this client has been admitted as a working editor.</summary>
     private bool _live;
 
@@ -188,7 +191,7 @@ internal sealed class ReplicaEngine
         {
             // Only the first join can start fresh. After that the client always reconciles through
             // a job, even when the snapshot is empty.
-            if (_firstMode == JoinMode.Fresh || snapshot.Count == 0)
+            if (_firstMode == JoinMode.Seed || snapshot.Count == 0)
             {
                 // A fresh join never overwrites another editor's model. The collected snapshot is
                 // already dropped at this point, so a retry needs a new welcome.
@@ -486,6 +489,15 @@ internal sealed class ReplicaEngine
         // The document kept its own content over the incoming change, so the record is marked
         // dirty and the next flush proposes the local content.
         if (result == ApplyResult.KeptLocal) _dirty.Add(change.Key);
+        // A newer change for the key replaces a deferred one; a deferred one waits for the next tick.
+        if (result == ApplyResult.DeferredRetry) _deferred[change.Key] = change;
+        else _deferred.Remove(change.Key);
+    }
+
+    /// <summary>Applies again, once, each change the document deferred on an earlier tick.</summary>
+    public void RetryDeferred()
+    {
+        foreach (var change in _deferred.Values.ToList()) Apply(change);
     }
 
     private LocalRecord? ReadSafely(RecordKey key)
@@ -532,6 +544,13 @@ public sealed class ChangeTally
 
     public bool IsEmpty => _counts.Count == 0;
 
+    /// <summary>Counts one applied change as a creation, an update or a deletion.</summary>
+    public void Count(Guid author, RecordKind kind, bool wasDefined, bool deleted)
+    {
+        if (!_counts.TryGetValue((author, kind), out var counts)) _counts[(author, kind)] = counts = new int[3];
+        counts[deleted ? 2 : wasDefined ? 1 : 0]++;
+    }
+
     /// <summary>
     /// Entries are sorted by author and then by kind, so the attribution text is stable whatever
     /// order the changes arrived in.
@@ -539,4 +558,25 @@ public sealed class ChangeTally
     public IEnumerable<(Guid Author, RecordKind Kind, int Created, int Updated, int Deleted)> Entries =>
         _counts.OrderBy(kv => kv.Key.Author).ThenBy(kv => kv.Key.Kind)
                .Select(kv => (kv.Key.Author, kv.Key.Kind, kv.Value[0], kv.Value[1], kv.Value[2]));
+}
+
+/// <summary>A digest of a record's payload and references: equal content, equal hash.</summary>
+public readonly record struct ContentHash(ulong High, ulong Low)
+{
+    public static ContentHash Of(byte[] payload, RecordKey[] refs)
+    {
+        using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        hash.AppendData(BitConverter.GetBytes(payload.Length));
+        hash.AppendData(payload);
+        Span<byte> key = stackalloc byte[17];
+        foreach (var reference in refs)
+        {
+            key[0] = (byte)reference.Kind;
+            reference.Id.TryWriteBytes(key[1..]);
+            hash.AppendData(key);
+        }
+        Span<byte> digest = stackalloc byte[32];
+        hash.GetHashAndReset(digest);
+        return new ContentHash(BitConverter.ToUInt64(digest), BitConverter.ToUInt64(digest[8..]));
+    }
 }

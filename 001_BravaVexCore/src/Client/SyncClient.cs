@@ -201,7 +201,7 @@ public sealed class SyncClient : IDisposable
         {
             return;
         }
-        _current.Send(new CallStateMessage(InCall: true, Muted: _muted, Request: true));
+        _current.Send(new CallStateMessage(InCall: true, Muted: _muted, NeedTicket: true));
         // The first-ask time (cleared when a ticket arrives) and the last-ask time are kept
         // separately. The first drives the old-host timeout and the second the retry spacing.
         _ticketAskedAt = _lastTicketAsk = Environment.TickCount64;
@@ -218,7 +218,7 @@ public sealed class SyncClient : IDisposable
         _call = null;
         _ticketAskedAt = 0;
         // Tell the host.
-        _current?.Send(new CallStateMessage(InCall: false, Muted: false, Request: false));
+        _current?.Send(new CallStateMessage(InCall: false, Muted: false, NeedTicket: false));
         _muted = false;
         // A null reason means the user left on purpose, so it is reported as Info rather than as a
         // Warning.
@@ -491,7 +491,7 @@ public sealed class SyncClient : IDisposable
         }
         _muted = muted;
         _call.Muted = muted;
-        _current?.Send(new CallStateMessage(InCall: true, Muted: muted, Request: false));
+        _current?.Send(new CallStateMessage(InCall: true, Muted: muted, NeedTicket: false));
         CallChanged?.Invoke();
     }
 
@@ -512,6 +512,7 @@ public sealed class SyncClient : IDisposable
             // This is forced when local edits are waiting, so the presence goes out before those
             // edits are flushed.
             SendPresenceIfDue(_engine.DirtyCount > 0);
+            _engine.RetryDeferred();
             while (true)
             {
                 if (_engine.HasJob)
@@ -528,8 +529,9 @@ public sealed class SyncClient : IDisposable
                 {
                     // The order matters here. Local edits are flushed first, then the budget is
                     // checked, and only then is a single inbox item taken. A long inbox therefore
-                    // can't starve the sending of edits or overrun the budget.
-                    if (!_engine.Flush(clock, budget) || clock.Elapsed >= budget || !_inbox.TryDequeue(out (int Generation, object Item) next))
+                    // can't starve the sending of edits or overrun the budget. Offline, edits stay
+                    // unsent, and the inbox is still read so the session can come back.
+                    if ((!_engine.Flush(clock, budget) && _engine.IsLive) || clock.Elapsed >= budget || !_inbox.TryDequeue(out (int Generation, object Item) next))
                     {
                         break;
                     }

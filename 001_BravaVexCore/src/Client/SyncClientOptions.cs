@@ -14,7 +14,7 @@ public sealed class SyncClientOptions
     /// <summary>Carried to the server.</summary>
     public string AppVersion { get; init; } = "";
     /// <summary>
-    /// Adopt is the default, so a first join takes the server's model. Fresh applies only to the
+    /// Adopt is the default, so a first join takes the server's model. Seed applies only to the
     /// first join and is refused if the session already has content.
     /// </summary>
     public JoinMode Mode { get; init; } = JoinMode.Adopt;

@@ -3,6 +3,13 @@ using System.Collections.Generic;
 
 namespace BravaVex.Core.Protocol;
 
+/// <summary>Every wire message; <see cref="MessageCodec"/> turns one into a frame and back.</summary>
+public abstract record Message;
+
+/// <summary>Client's greeting: who it is and what it runs. Answered with a welcome, or a final bye.</summary>
+public sealed record HelloMessage(int ProtocolVersion, Guid ClientId, string UserName, int Color,
+    string Machine, string AppVersion) : Message;
+
 /// <summary>Other client has disconnected. Allows us to remove them from the list without snapshot refetch.</summary>
 public sealed record UserLeftMessage(Guid ClientId) : Message;
 

@@ -115,7 +115,7 @@ public sealed class SessionServer : IDisposable
         {
             if (_stopped) return;
             _stopped = true;
-            var frame = MessageCodec.EncodeFrame(new ByeMessage(reason, Permanent: true));
+            var frame = MessageCodec.EncodeFrame(new ByeMessage(reason, Final: true));
             foreach (var peer in _peers)
             {
                 peer.Connection.SendFrame(frame);
@@ -249,7 +249,7 @@ public sealed class SessionServer : IDisposable
             peer.Connection.Send(new ByeMessage(
                 $"This session runs BravaVex protocol 2 and you have " +
                 $"{hello.ProtocolVersion}: install the same BravaVex version as the host.",
-                Permanent: true));
+                Final: true));
             peer.Connection.CloseAfterSending();
             return;
         }
@@ -262,7 +262,7 @@ public sealed class SessionServer : IDisposable
             peer.Connection.Send(new ByeMessage(
                 $"The host runs BravaVex {ShortVersion(required)} and you have {theirVersion}: install " +
                 $"BravaVex {ShortVersion(required)}, quit and reopen Rhino, and join again.",
-                Permanent: true));
+                Final: true));
             peer.Connection.CloseAfterSending();
             Warning?.Invoke($"{hello.UserName} ({hello.Machine}) wasn't let in: BravaVex {theirVersion}, the session needs {ShortVersion(required)}.");
             return;
@@ -335,14 +335,14 @@ public sealed class SessionServer : IDisposable
     RejectedMessage? Check(Peer from, Change proposal)
     {
         // An object someone else has selected is theirs until they let go of it.
-        if (proposal.Key.Kind is RecordKind.Attributes or RecordKind.DocumentInfo)
+        if (proposal.Key.Kind is RecordKind.Object or RecordKind.PlugInData)
             if (_claims.TryGetValue(proposal.Key.Id, out var owner) && owner != from.Id)
                 return Refuse(proposal, RejectReason.InUse, NameOf(owner));
 
         // Deleting while something still refers to it: referenced records are retained
         // when the last referrer goes, so the backlog only ever grows while it waits.
         if (proposal.Deleted && _dependents.TryGetValue(proposal.Key, out var deps) && deps.Count > 0)
-            return Refuse(proposal, RejectReason.NeedsReferences, deps.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            return Refuse(proposal, RejectReason.HasDependents, deps.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         return null;
     }
@@ -361,9 +361,7 @@ public sealed class SessionServer : IDisposable
         var wasLive = state is not null && !state.Current.Deleted;
         if (wasLive) Unlink(proposal.Key, state!.Current.Refs);
 
-        var committed = proposal with { };
-        committed.Seq = ++_seq;
-        committed.AuthorId = author;
+        var committed = proposal with { Seq = ++_seq, AuthorId = author };
         Change effective;
         if (proposal.Deleted)
         {
