@@ -11,7 +11,7 @@ namespace BravaVex.Sync;
 
 internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionIds
 {
-    public static readonly RecordKey SettingsKey = new(RecordKind.Settings, new Guid("5b0d7c3e-2f1a-4e8b-9c6d-3a7f1e2b4c5d"));
+    public static readonly RecordKey SettingsKey = new(RecordKind.DocumentSettings, new Guid("5b0d7c3e-2f1a-4e8b-9c6d-3a7f1e2b4c5d"));
     private static readonly RecordKind[] StyleKinds = [RecordKind.Linetype, RecordKind.HatchPattern, RecordKind.AnnotationStyle];
     private readonly RhinoDoc _doc;
     private readonly uint _docSerial;
@@ -355,8 +355,8 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
             // A block a linked file defines is that file's own, not ours to send.
             if (index is null || index.IsReference) return;
             _touchedBlocks.Add(index.Id);
-            _client?.MarkDirty(new RecordKey(RecordKind.Block,
-                _ids.ToSession(RecordKind.Block, index.Id)));
+            _client?.MarkDirty(new RecordKey(RecordKind.BlockDefinition,
+                _ids.ToSession(RecordKind.BlockDefinition, index.Id)));
         }
         catch (Exception ex) { Notice?.Invoke("Missed a block definition change (" + ex.Message + ")."); }
     }
@@ -444,7 +444,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         return layer is null ? Guid.Empty : _ids.ToSession(RecordKind.Layer, layer.Id);
     }
 
-    public Guid BlockOf(Guid localDefinitionId) => _ids.ToSession(RecordKind.Block, localDefinitionId);
+    public Guid BlockOf(Guid localDefinitionId) => _ids.ToSession(RecordKind.BlockDefinition, localDefinitionId);
 
     public Guid LayoutOf(Guid localViewportId) => _ids.ToSession(RecordKind.Layout, localViewportId);
 
@@ -466,10 +466,10 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         {
             RecordKind.Object => ReadObject(key.Id),
             RecordKind.Layer => ReadLayer(key.Id),
-            RecordKind.Block => ReadBlock(key.Id),
+            RecordKind.BlockDefinition => ReadBlock(key.Id),
             RecordKind.Layout => FindLayout(_ids.ToLocal(RecordKind.Layout, key.Id)) is { } layout
                 ? new LocalRecord(PayloadCodec.EncodeLayout(layout, _doc)) : null,
-            RecordKind.Settings when key == SettingsKey =>
+            RecordKind.DocumentSettings when key == SettingsKey =>
                 new LocalRecord(PayloadCodec.EncodeSettings(_doc)),
             RecordKind.PlugInData => ReadPlugInData(key.Id),
             RecordKind.Linetype or RecordKind.HatchPattern or RecordKind.AnnotationStyle =>
@@ -536,7 +536,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
     {
         // Linked and deleted definitions are not sent; a block's record names
         // everything its members use.
-        var definition = _doc.InstanceDefinitions.Find(_ids.ToLocal(RecordKind.Block, sessionId), true);
+        var definition = _doc.InstanceDefinitions.Find(_ids.ToLocal(RecordKind.BlockDefinition, sessionId), true);
         if (definition is null || !MayBeSynced(definition)) return null;
         var name = _wantedBlockNames.TryGetValue(definition.Id, out var wanted) ? wanted : definition.Name;
         var record = PayloadCodec.EncodeBlock(definition, name, _doc, this);
@@ -552,7 +552,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         var layer = LayerOf(attributes.LayerIndex);
         if (layer != Guid.Empty) refs.Add(new RecordKey(RecordKind.Layer, layer));
         if (geometry is InstanceReferenceGeometry instance)
-            refs.Add(new RecordKey(RecordKind.Block, BlockOf(instance.ParentIdefId)));
+            refs.Add(new RecordKey(RecordKind.BlockDefinition, BlockOf(instance.ParentIdefId)));
         // The annotation style is only a reference when it is a synced style; a style not found
         // locally is not named.
         if (geometry is AnnotationBase annotation && FindStyle(RecordKind.AnnotationStyle, annotation.DimensionStyleId) is not null)
@@ -592,12 +592,12 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         var definitions = _doc.InstanceDefinitions.Where(d => d is not null && MayBeSynced(d)).ToList()!;
         var nested = definitions.ToDictionary(d => d.Id,
             d => d.GetObjects().Select(o => o.Geometry).OfType<InstanceReferenceGeometry>()
-                .Select(i => new RecordKey(RecordKind.Block, i.ParentIdefId)).ToArray());
+                .Select(i => new RecordKey(RecordKind.BlockDefinition, i.ParentIdefId)).ToArray());
         // Blocks are ordered so that a block nested in another is listed before the one that uses
         // it.
         foreach (var block in BravaVex.Core.Protocol.Ordering.RefsFirst(
-                     definitions, d => new RecordKey(RecordKind.Block, d.Id), d => nested[d.Id]))
-            keys.Add(new RecordKey(RecordKind.Block, _ids.ToSession(RecordKind.Block, block.Id)));
+                     definitions, d => new RecordKey(RecordKind.BlockDefinition, d.Id), d => nested[d.Id]))
+            keys.Add(new RecordKey(RecordKind.BlockDefinition, _ids.ToSession(RecordKind.BlockDefinition, block.Id)));
         // Every page before any object on it, so an object can say which page
         // it goes on by the page's own id.
         var pages = _doc.Views.GetPageViews().OrderBy(p => p.PageNumber).ToList();
@@ -694,11 +694,11 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         {
             RecordKind.Object => ApplyObject(change),
             RecordKind.Layer => ApplyLayer(change),
-            RecordKind.Block => ApplyBlock(change),
+            RecordKind.BlockDefinition => ApplyBlock(change),
             RecordKind.Layout => ApplyLayout(change),
             RecordKind.AnnotationStyle or RecordKind.Linetype or RecordKind.HatchPattern =>
                 ApplyStyle(change),
-            RecordKind.Settings => change.Deleted || PayloadCodec.ApplySettings(change.Payload, _doc)
+            RecordKind.DocumentSettings => change.Deleted || PayloadCodec.ApplySettings(change.Payload, _doc)
                 ? ApplyResult.Applied : ApplyResult.Failed,
             RecordKind.PlugInData => ApplyPlugInData(change),
             _ => ApplyResult.Failed,
@@ -713,7 +713,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         {
             // A deletion is offered to every link, since only the one that holds the id will act
             // on it.
-            foreach (var link in _links) link.Apply(_doc, change.Key.Id, null);
+            foreach (var each in _links) each.Apply(_doc, change.Key.Id, null);
             return ApplyResult.Applied;
         }
         var data = PayloadCodec.DecodePlugInData(change.Payload);
@@ -841,7 +841,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         if (data.Geometry is not InstanceReferenceGeometry reference) return data.Geometry;
         // The block is found by the mapped id, with deleted ones included, else by name when the
         // payload has one.
-        var local = _doc.InstanceDefinitions.Find(_ids.ToLocal(RecordKind.Block, reference.ParentIdefId), true) ??
+        var local = _doc.InstanceDefinitions.Find(_ids.ToLocal(RecordKind.BlockDefinition, reference.ParentIdefId), true) ??
                     (data.BlockName.Length > 0 ? _doc.InstanceDefinitions.Find(data.BlockName) : null);
         return local is null ? null : new InstanceReferenceGeometry(local.Id, reference.Xform);
     }
@@ -917,7 +917,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
 
     private ApplyResult ApplyBlock(Change change)
     {
-        var localId = _ids.ToLocal(RecordKind.Block, change.Key.Id);
+        var localId = _ids.ToLocal(RecordKind.BlockDefinition, change.Key.Id);
         // Someone else changing a block edited here makes the local undo unsafe.
         if (_touchedBlocks.Contains(localId)) _clearUndo = true;
         var existing = _doc.InstanceDefinitions.Find(localId, true);
@@ -967,7 +967,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
                 return ApplyResult.Failed;
             }
             var found = _doc.InstanceDefinitions[added];
-            _ids.Map(RecordKind.Block, change.Key.Id, found.Id);
+            _ids.Map(RecordKind.BlockDefinition, change.Key.Id, found.Id);
             if (!string.Equals(freeName, data.Name, StringComparison.Ordinal))
                 _wantedBlockNames[found.Id] = data.Name;
         }
@@ -1060,7 +1060,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
                 refs.Add(new RecordKey(RecordKind.AnnotationStyle, AnnotationStyleOf(d.ParentId)));
             foreach (var block in StyleCodec.ArrowBlocks(d).Where(b => b != Guid.Empty).Distinct())
                 if (_doc.InstanceDefinitions.Find(block, true) is not null)
-                    refs.Add(new RecordKey(RecordKind.Block, BlockOf(block)));
+                    refs.Add(new RecordKey(RecordKind.BlockDefinition, BlockOf(block)));
         }
         return new LocalRecord(EncodeStyle(kind, style), refs.ToArray());
     }
@@ -1102,7 +1102,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
             case RecordKind.AnnotationStyle:
             {
                 var style = (existing as DimensionStyle)?.Duplicate() ?? new DimensionStyle();
-                StyleCodec.ApplyAnnotationStyle(data, style, block => _ids.ToLocal(RecordKind.Block, block));
+                StyleCodec.ApplyAnnotationStyle(data, style, block => _ids.ToLocal(RecordKind.BlockDefinition, block));
                 // ApplyAnnotationStyle reset the name to the designer's; the
                 // freed one goes on afterwards.
                 style.Name = name;

@@ -107,7 +107,7 @@ internal static class SessionFlows
             }
             // ReferenceEquals tells whether the open model was used or OpenNewModel made one.
             RhinoApp.WriteLine($"BravaVex: \"{probe.SessionName}\" ({people}) has no model yet: uploading {(ReferenceEquals(host_doc, doc) ? "this one" : "a new, empty one")} into it.");
-            Sync.Join(host_doc, host, port, JoinMode.CaptureModel, probe.SessionName, probe.SessionId);
+            Sync.Join(host_doc, host, port, JoinMode.Seed, probe.SessionName, probe.SessionId);
             return Result.Success;
         }
 
@@ -117,7 +117,7 @@ internal static class SessionFlows
         RhinoApp.WriteLine($"BravaVex: opening \"{probe.SessionName}\" ({people}) in {(inBlank ? "this untitled model" : "a new model")}…");
         var doc_ = inBlank ? usable! : OpenNewModel();
         if (doc_ is null) { RhinoApp.WriteLine("BravaVex: no new model was opened, so you didn't join."); return Result.Failure; }
-        Sync.Join(doc_, host, port, JoinMode.AdoptModel, probe.SessionName, probe.SessionId);
+        Sync.Join(doc_, host, port, JoinMode.Adopt, probe.SessionName, probe.SessionId);
         return Result.Success;
     }
 

@@ -61,12 +61,12 @@ public sealed class SyncSession
         ExpectedSessionId = expectedId;
         // Only a session created new marks the adapter that way; other join modes take the model
         // from the session.
-        _adapter = new RhinoDocAdapter(doc, mode == JoinMode.CreateNew);
+        _adapter = new RhinoDocAdapter(doc, mode == JoinMode.Adopt);
         _client = new SyncClient(
             new SyncClientOptions { Host = host, Port = port, UserName = UserProfile.Name, Color = UserProfile.Color.ToArgb(), Machine = Environment.MachineName, AppVersion = owner.AppVersion, Mode = mode },
             _adapter);
         var client = _client;
-        _adapter.Notice += text => AddActivity(text, ActivityKind.System);
+        _adapter.Notice += text => AddActivity(text, ActivityKind.Warning);
         _adapter.Attach(client);
         _adapter.Applied += () => { _highlightsStale = true; _conduit?.ForgetShapes(); };
         client.Activity += entry => AddActivity(entry);
@@ -95,7 +95,7 @@ public sealed class SyncSession
             // The member count is read again on every broadcast through the lambda, so others see
             // it change. If the broadcaster can't start, hosting still goes on.
             try { _beacon = new BeaconBroadcaster(() => BeaconFormat.Encode(server.SessionId, server.SessionName, Environment.MachineName, server.Port, server.MemberCount), 7877, null); _beacon.Start(); }
-            catch (Exception ex) { _beacon?.Dispose(); _beacon = null; AddActivity($"The session isn't announced on the network ({ex.Message}): others join it by address.", ActivityKind.System); }
+            catch (Exception ex) { _beacon?.Dispose(); _beacon = null; AddActivity($"The session isn't announced on the network ({ex.Message}): others join it by address.", ActivityKind.Warning); }
         }
     }
 
@@ -106,7 +106,7 @@ public sealed class SyncSession
         server.Start();
         // The host joins its own server over loopback and uploads its model. If that throws, the
         // server it started is stopped again.
-        try { return new SyncSession(owner, doc, "127.0.0.1", server.Port, JoinMode.Upload, sessionName, server.SessionId, server); }
+        try { return new SyncSession(owner, doc, "127.0.0.1", server.Port, JoinMode.Seed, sessionName, server.SessionId, server); }
         catch { server.Stop("The session couldn't start."); throw; }
     }
 
@@ -164,7 +164,7 @@ public sealed class SyncSession
         SyncStatus.Connecting => "connecting…",
         SyncStatus.Joining => $"joining {_client.JoinProgress:P0}",
         SyncStatus.Reconnecting => "reconnecting…",
-        SyncStatus.Synced when _client.UnsentCount > 50 => $"sending {_client.UnsentCount:N0}…",
+        SyncStatus.Live when _client.UnsentCount > 50 => $"sending {_client.UnsentCount:N0}…",
         _ => "",
     };
 
@@ -190,7 +190,7 @@ public sealed class SyncSession
     private void OnStatusChanged()
     {
         // Layer adoption by name is turned off once the first sync has finished.
-        if (_client.Status == SyncStatus.Synced) _adapter.AdoptLayersByName = false;
+        if (_client.Status == SyncStatus.Live) _adapter.AdoptLayersByName = false;
         // An ended session only records why here; the controller's timer sees EndedBecause and
         // removes it, keeping removal out of this callback.
         if (_client.Status == SyncStatus.Ended) _endedBecause = _client.EndReason ?? "The session ended.";
@@ -205,7 +205,7 @@ public sealed class SyncSession
     {
         try
         {
-            while (_serverLog.TryDequeue(out var line)) AddActivity(line, ActivityKind.System);
+            while (_serverLog.TryDequeue(out var line)) AddActivity(line, ActivityKind.Warning);
 
             _adapter.UpdatePresence(_client, _following);
             var blockEditing = _adapter.BlockEditing;

@@ -146,7 +146,7 @@ sealed class SessionView
         {
             SyncStatus.Connecting => "Connecting to " + client.Address + "…",
             SyncStatus.Joining => $"Joining \"{Session.Name}\"… {client.JoinProgress:P0}",
-            SyncStatus.Connected => Session.IsHosting ? "Hosting \"" + Session.Name + "\"" : "In \"" + Session.Name + "\"",
+            SyncStatus.Live => Session.IsHosting ? "Hosting \"" + Session.Name + "\"" : "In \"" + Session.Name + "\"",
             SyncStatus.Reconnecting => "\"" + Session.Name + "\": connection lost, reconnecting…",
             _ => client.EndReason ?? "Session ended",
         };
@@ -272,7 +272,7 @@ sealed class SessionView
         if (_callButton.Text != label)
             _callButton.Text = label;
         // Leaving is always allowed; joining only while the session is connected.
-        _callButton.Enabled = client.InCall || client.Status == SyncStatus.Connected;
+        _callButton.Enabled = client.InCall || client.Status == SyncStatus.Live;
 
         var mute = client.Muted ? "Unmute" : "Mute";
         if (_muteButton.Text != mute)
