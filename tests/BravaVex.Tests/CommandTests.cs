@@ -56,6 +56,10 @@ public sealed class CommandTests : IDisposable
         return session;
     }
 
+    /// <summary>The other person joins this copy's session, in a new model of theirs.</summary>
+    SyncSession OtherJoins(SyncSession mine) =>
+        _other.Join(Host.NewModel(), "127.0.0.1", int.Parse(mine.Client.Address.Split(':')[1]), JoinMode.Adopt, mine.Name, mine.SessionId);
+
     [Fact]
     public void HostSharesTheModelWithWhoeverJoins()
     {
@@ -64,10 +68,9 @@ public sealed class CommandTests : IDisposable
         Assert.True(hosted.IsHosting);
         Assert.Contains("BravaVex: hosting \"Friday\"", Host.Printed());
 
-        var theirs = Host.NewModel();
-        var joined = _other.Join(theirs, "127.0.0.1", int.Parse(hosted.Client.Address.Split(':')[1]), JoinMode.Adopt, "Friday", hosted.SessionId);
-        Host.Until(() => joined.Client.Status == SyncStatus.Live && Shapes(theirs).Count == 2);
-        Assert.Equal(Shapes(_mine), Shapes(theirs));
+        var joined = OtherJoins(hosted);
+        Host.Until(() => joined.Client.Status == SyncStatus.Live && Shapes(joined.Document).Count == 2);
+        Assert.Equal(Shapes(_mine), Shapes(joined.Document));
         Assert.Contains("joined", Host.Printed());
     }
 
@@ -186,8 +189,7 @@ public sealed class CommandTests : IDisposable
 
         In(_mine, "BravaVexHost Mine");
         var mine = Mine.Sessions.Single();
-        var theirs = Host.NewModel();
-        var joined = _other.Join(theirs, "127.0.0.1", int.Parse(mine.Client.Address.Split(':')[1]), JoinMode.Adopt, "Mine", mine.SessionId);
+        var joined = OtherJoins(mine);
         Host.Until(() => mine.Client.Users.Count == 1);
         In(_mine, "BravaVexLeave No");
         Assert.Single(Mine.Sessions);
