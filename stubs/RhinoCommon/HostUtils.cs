@@ -32,6 +32,14 @@ public static class HostUtils
             var index = doc.Layers.FirstOrDefault(l => !l.IsDeleted && l.Name == name)?.Index ?? doc.Layers.Add(new Layer { Name = name });
             return doc.Layers.SetCurrentLayerIndex(index, true) ? Result.Success : Result.Failure;
         });
+        Add("DeleteLayer", (doc, _) =>
+        {
+            // As the host's layer panel does: the layer goes with the objects on it.
+            if (RhinoApp.Answer("Layer name", false)?.Trim('"') is not { Length: > 0 } name ||
+                doc.Layers.FirstOrDefault(l => !l.IsDeleted && l.Name == name) is not { } layer) return Result.Cancel;
+            foreach (var obj in doc.Objects.GetObjectList(new()).Where(o => o.Attributes.LayerIndex == layer.Index)) doc.Objects.Delete(obj, true, true);
+            return doc.Layers.Delete(layer.Index, true) ? Result.Success : Result.Failure;
+        });
         Add("SelAll", (doc, _) => { doc.Objects.SelectAll(true); return Result.Success; });
         Add("SelNone", (doc, _) => { doc.Objects.SelectAll(false); return Result.Success; });
         Add("Move", (doc, _) =>

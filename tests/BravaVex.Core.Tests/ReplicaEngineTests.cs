@@ -50,6 +50,14 @@ public class ReplicaEngineTests
     }
 
     [Fact]
+    public void RefsFirstKeepsTheLastChangeOfAKey()
+    {
+        var point = new RecordKey(RecordKind.Object, Guid.NewGuid());
+        Assert.Equal(["new"], Ordering.RefsFirst([Remote(point, "old", _other), Remote(point, "new", _other)], c => c.Key, c => c.Refs)
+            .Select(c => Wire.Utf8.GetString(c.Payload)));
+    }
+
+    [Fact]
     public void AdoptTakesTheSessionModelButKeepsEditsMadeWhileJoining()
     {
         var mine = _doc.Put(RecordKind.Object, "old local");
@@ -104,6 +112,24 @@ public class ReplicaEngineTests
         Assert.True(engine.OnRejected(new RejectedMessage(proposal.ClientOpId, point, RejectReason.InUse, "Ann", Remote(point, "agreed", _other))));
         Assert.Equal("agreed", _doc.Text(point));
         Assert.Empty(Flush(engine));
+    }
+
+    [Fact]
+    public void AReadOrApplyThatThrowsLosesNoRecord()
+    {
+        RecordKey a = new(RecordKind.Object, Guid.NewGuid()), b = new(RecordKind.Object, Guid.NewGuid());
+        var engine = Join(JoinMode.Adopt, Remote(a, "a", _other), Remote(b, "b", _other));
+        // A record that can't be read is not proposed as deleted.
+        _doc.Unreadable = a;
+        engine.MarkDirty(a);
+        Assert.Empty(Flush(engine));
+        _doc.Unreadable = null;
+
+        // A change the document throws on leaves the record as it stands here, to be proposed again.
+        _doc.Answer = _ => throw new IOException("busy");
+        engine.OnChanges(new ChangesMessage([Remote(b, "theirs", _other)]), new ChangeTally());
+        _doc.Answer = null;
+        Assert.Equal(["b"], Flush(engine).Select(c => Wire.Utf8.GetString(c.Payload)));
     }
 
     [Fact]

@@ -16,8 +16,10 @@ sealed class MemoryDocument : IDocumentAdapter
     /// <summary>When set, answers Apply before the record is written (a non-Applied answer writes nothing).</summary>
     public Func<Change, ApplyResult>? Answer;
     public int Applies;
+    /// <summary>A record whose reading throws, as a document busy elsewhere does.</summary>
+    public RecordKey? Unreadable;
 
-    public LocalRecord Read(RecordKey key) => Records.GetValueOrDefault(key)!;
+    public LocalRecord Read(RecordKey key) => key == Unreadable ? throw new IOException("busy") : Records.GetValueOrDefault(key)!;
     public IReadOnlyList<RecordKey> EnumerateKeys() => Records.Keys.ToList();
     public void BeginApply() { }
     public void EndApply() { }

@@ -127,6 +127,10 @@ public class AdapterTests
         var walls = doc.Layers.Single(l => l.Name == "Walls");
         var layer = PayloadCodec.DecodeLayer(PayloadCodec.EncodeLayer(walls, "Walls", Guid.Empty, doc)!)!;
         Assert.Equal(("Walls", Guid.Empty, Color.Red.ToArgb(), "Dashed"), (layer.Name, layer.ParentId, layer.Color, layer.LinetypeName));
+        // The host's own user text on a layer isn't sent, so it is kept when a layer arrives.
+        walls.SetUserString("$own$", "kept");
+        PayloadCodec.ApplyLayer(layer, walls, doc);
+        Assert.Equal("kept", walls.GetUserString("$own$"));
         var door = doc.InstanceDefinitions.Find("Door")!;
         var block = PayloadCodec.DecodeBlock(PayloadCodec.EncodeBlock(door, "Door", doc, ids)!)!;
         Assert.Equal(("Door", "a door", walls.Id), (block.Name, block.Description, block.Members.Single().LayerId));
@@ -160,6 +164,12 @@ public class AdapterTests
         Assert.Equal([ApplyResult.Applied, ApplyResult.Applied], Apply(b, held));
         Assert.Empty(b.Document.Views.GetPageViews());
         Assert.All(held, c => Assert.Null(b.Read(c.Key)));
+
+        // A layer deleted here reads as gone, and the session deleting it too is done at once.
+        var inner = snapshot.Single(c => c.Key.Kind == RecordKind.Layer && PayloadCodec.DecodeLayer(c.Payload)!.Name == "Inner").Key;
+        Assert.True(b.Document.Layers.Delete(b.Document.Layers.Single(l => l.Name == "Inner").Index, true));
+        Assert.Null(b.Read(inner));
+        Assert.Equal([ApplyResult.Applied], Apply(b, [Change.Tombstone(inner)]));
         a.Dispose();
         b.Dispose();
     }

@@ -256,7 +256,7 @@ internal sealed class ReplicaEngine
                     // matches the snapshot costs no write.
                     if (!_dirty.Contains(change.Key))
                     {
-                        var local = ReadSafely(change.Key);
+                        var local = ReadSafely(change.Key, out _);
                         if (local is null || !SameContent(local, change)) Apply(change);
                     }
                     job.Done++;
@@ -332,7 +332,9 @@ internal sealed class ReplicaEngine
             // the budget break stay queued for the next flush.
             _dirty.Remove(key);
 
-            var local = ReadSafely(key);
+            var local = ReadSafely(key, out var unreadable);
+            // A record that couldn't be read is no deletion: nothing is proposed for it.
+            if (unreadable) continue;
             var committed = _shadow.GetValueOrDefault(key);
             // A default shadow (a record never seen) has null refs, so it counts as undefined, the
             // same as a tombstone.
@@ -481,8 +483,10 @@ internal sealed class ReplicaEngine
         catch (Exception ex)
         {
             _reportError($"Couldn't apply {change.Key}: {ex.Message}");
-            // A failed apply leaves the record untouched by this call; callers still go on to
-            // update the shadow to the incoming change.
+            // A failed apply leaves the record untouched by this call. Callers still go on to
+            // update the shadow to the incoming change, so the record is marked dirty, as a kept
+            // local one is, and the next flush proposes the local content.
+            _dirty.Add(change.Key);
             return;
         }
 
@@ -500,10 +504,11 @@ internal sealed class ReplicaEngine
         foreach (var change in _deferred.Values.ToList()) Apply(change);
     }
 
-    private LocalRecord? ReadSafely(RecordKey key)
+    private LocalRecord? ReadSafely(RecordKey key, out bool failed)
     {
+        failed = false;
         try { return _doc.Read(key); }
-        catch (Exception ex) { _reportError($"Couldn't read {key}: {ex.Message}"); return null; }
+        catch (Exception ex) { _reportError($"Couldn't read {key}: {ex.Message}"); failed = true; return null; }
     }
 
     private IReadOnlyList<RecordKey> EnumerateSafely()

@@ -904,7 +904,7 @@ public sealed class SyncClient : IDisposable
             return;
         }
         long now = Environment.TickCount64;
-        if (!force && now - _lastPresenceSent < (_selectionUnsent ? 100 : MaxChatLines))
+        if (!force && now - _lastPresenceSent < (_selectionUnsent ? 100 : 200))
         {
             return;
         }

@@ -128,6 +128,9 @@ internal sealed class VoiceCall : IDisposable
                 return;
             }
             var connection = new FramedConnection(tcp);
+            // The hello is queued first, before the connection is installed where the capture
+            // thread can send on it, carrying the ticket that identifies this client to the relay.
+            connection.Send(new VoiceHelloMessage(clientId, ticket));
             lock (_gate)
             {
                 // A newer attempt, a Disconnect or Dispose arrived while this socket was
@@ -147,9 +150,6 @@ internal sealed class VoiceCall : IDisposable
             { lock (_gate) { if (ReferenceEquals(_connection, closed)) { _connection = null; _connectionLost = true; } } };
             // Handlers are attached before Start, so no message or close event can be missed.
             connection.Start();
-            // The hello goes out first on the new connection, carrying the ticket that identifies
-            // this client to the relay.
-            connection.Send(new VoiceHelloMessage(clientId, ticket));
         });
     }
 

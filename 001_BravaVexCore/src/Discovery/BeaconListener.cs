@@ -26,10 +26,11 @@ public sealed class BeaconListener : IDisposable
 
     public void Start()
     {
+        UdpClient? udp = null;
         try
         {
             // IPv4 any-address only: it catches both broadcasts and unicasts.
-            var udp = new UdpClient(AddressFamily.InterNetwork);
+            udp = new UdpClient(AddressFamily.InterNetwork);
             // ReuseAddress lets several listeners on one machine bind the same discovery port;
             // without it a second one would fail and only set Problem.
             udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -39,6 +40,7 @@ public sealed class BeaconListener : IDisposable
         }
         catch (SocketException e)
         {
+            udp?.Dispose();
             // The port couldn't be bound — we just won't see announcements and the UI
             // reports the problem.
             Problem = $"Can't listen for sessions on UDP port {_discoveryPort}: {e.Message}";

@@ -12,7 +12,7 @@ public static class Ordering
         Func<T, RecordKey> keyOf, Func<T, IReadOnlyList<RecordKey>> refsOf)
     {
         // A later item with the same key replaces the earlier one here, so only the last of any
-        // duplicate is ever reached through a reference.
+        // duplicate is ever reached, from a root or through a reference.
         var byKey = new Dictionary<RecordKey, T>(items.Count);
         foreach (var item in items) byKey[keyOf(item)] = item;
 
@@ -22,7 +22,7 @@ public static class Ordering
         // Depth-first from each root. The visited set means a cycle wouldn't loop: the back edge
         // just finds the node already in progress and moves on.
         foreach (var item in items.OrderBy(i => keyOf(i).Kind))
-            Visit(item, 0);
+            Visit(byKey[keyOf(item)], 0);
 
         return result;
 

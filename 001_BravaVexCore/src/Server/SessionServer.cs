@@ -264,7 +264,7 @@ public sealed class SessionServer : IDisposable
                 $"BravaVex {ShortVersion(required)}, quit and reopen Rhino, and join again.",
                 Final: true));
             peer.Connection.CloseAfterSending();
-            Warning?.Invoke($"{hello.UserName} ({hello.Machine}) wasn't let in: BravaVex {theirVersion}, the session needs {ShortVersion(required)}.");
+            Warn($"{hello.UserName} ({hello.Machine}) wasn't let in: BravaVex {theirVersion}, the session needs {ShortVersion(required)}.");
             return;
         }
 

@@ -504,11 +504,11 @@ internal static class PayloadCodec
 		layer.PlotWeight = data.PlotWeight;
 		layer.LinetypeIndex = FindLinetype(doc, data.LinetypeName);
 
-		// Keys missing from the incoming set are removed, and a key is only written when its value
-		// differs, so an unchanged layer sees no writes.
+		// Keys missing from the incoming set are removed, except Rhino's own, which are never sent,
+		// and a key is only written when its value differs, so an unchanged layer sees no writes.
 		var keep = data.UserStrings.Select(p => p.Key).ToHashSet(StringComparer.Ordinal);
 		foreach (string? key in layer.GetUserStrings()?.AllKeys ?? Array.Empty<string?>())
-			if (key != null && !keep.Contains(key))
+			if (key != null && !keep.Contains(key) && !IsRhinosOwn(key))
 				layer.SetUserString(key, null!);
 		foreach ((string key, string value) in data.UserStrings)
 			if (layer.GetUserString(key) != value)

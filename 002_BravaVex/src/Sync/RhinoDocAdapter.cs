@@ -518,7 +518,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
     private LocalRecord? ReadLayer(Guid sessionId)
     {
         var layer = FindLayer(_ids.ToLocal(RecordKind.Layer, sessionId));
-        if (layer is null || layer.IsReference) return null;
+        if (layer is null || layer.IsDeleted || layer.IsReference) return null;
         var parent = layer.ParentLayerId == Guid.Empty ? null : FindLayer(layer.ParentLayerId);
         var parentId = parent is null ? Guid.Empty : _ids.ToSession(RecordKind.Layer, parent.Id);
         // While a name collision forces a different local name, the session still receives the
@@ -1359,11 +1359,12 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         }
         foreach (var id in _seenLayouts.Keys.Where(id => !open.Contains(id)).ToList())
         {
-            _seenLayouts.Remove(id);
             // Closed here. Once nothing synced is left on it, whatever was
-            // recorded on it is sent again and the page's deletion goes out.
+            // recorded on it is sent again and the page's deletion goes out;
+            // until then it stays seen, so later polls come back to it.
             if (!HasObjectsOn(id))
             {
+                _seenLayouts.Remove(id);
                 _knownLayouts.Remove(id);
                 // Objects recorded on the closed page are marked dirty so their new state, off the
                 // page, goes out before or with the page's deletion.
@@ -1559,7 +1560,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
 
         if (change.Deleted)
         {
-            if (existing is null) return ApplyResult.Applied;
+            if (existing is null || existing.IsDeleted) return ApplyResult.Applied;
             // The active layer cannot be deleted: move away from it first.
             if (_doc.Layers.CurrentLayerIndex == existing.Index && !MoveCurrentLayerAwayFrom(existing))
                 return ApplyResult.DeferredRetry;
