@@ -4,7 +4,7 @@ namespace BravaVex.Core.Client;
 public sealed class SyncClientOptions
 {
     public required string Host { get; init; }
-    public int Port { get; init; } = 7878;
+    public int Port { get; init; } = Defaults.SessionPort;
     public required string UserName { get; init; }
     public int Color { get; init; }
 

@@ -83,7 +83,7 @@ internal sealed class VoiceCall : IDisposable
     public string? Failed => _failed;
 
     /// <summary>Whether the gate is open this instant, for the widget's own light.</summary>
-    public bool IsSpeaking => !_muted && Environment.TickCount64 - Interlocked.Read(ref _loudAt) < 400;
+    public bool IsSpeaking => !_muted && Environment.TickCount64 - Interlocked.Read(ref _loudAt) < VoiceMixer.SpeakingMs;
 
     /// <summary>Takes one message the device noted (the device runs where nothing may throw).</summary>
     public bool TryTakeNotice(out string? text) => _notices.TryDequeue(out text);

@@ -17,7 +17,7 @@ public sealed class BeaconBroadcaster : IDisposable
     /// <summary><paramref name="beacon"/> is evaluated at every announcement, so counts stay fresh.
     /// <paramref name="targets"/> fixes the broadcast addresses instead of enumerating interfaces
     /// (used when the host pins its UDP feeds, and in tests).</summary>
-    public BeaconBroadcaster(Func<byte[]> beacon, int discoveryPort = 7877,
+    public BeaconBroadcaster(Func<byte[]> beacon, int discoveryPort = Defaults.DiscoveryPort,
                              IReadOnlyList<IPAddress>? targets = null)
     {
         _beacon = beacon;

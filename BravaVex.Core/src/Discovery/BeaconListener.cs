@@ -12,7 +12,7 @@ public sealed class BeaconListener : IDisposable
     private readonly ConcurrentDictionary<(Guid Session, string Address), SessionBeacon> _heard = new();
     private readonly CancellationTokenSource _stop = new();
 
-    public BeaconListener(int discoveryPort = 7877)
+    public BeaconListener(int discoveryPort = Defaults.DiscoveryPort)
     {
         _discoveryPort = discoveryPort;
     }

@@ -19,7 +19,7 @@ public static class SessionAddress
     public static bool TryParse(string? text, out string host, out int port)
     {
         host = "";
-        port = 7878;
+        port = Defaults.SessionPort;
         text = text?.Trim();
         if (string.IsNullOrEmpty(text)) return false;
 

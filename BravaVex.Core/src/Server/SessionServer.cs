@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using BravaVex.Core.Net;
 using BravaVex.Core.Protocol;
+using BravaVex.Core.Voice;
 
 namespace BravaVex.Core.Server;
 
@@ -531,7 +532,7 @@ public sealed class SessionServer : IDisposable
         if (sender is null || !sender.InCall || sender.Muted ||
             !ReferenceEquals(sender.Voice, from.Connection)) return;
         // A frame larger than the biggest Opus packet is dropped rather than relayed.
-        if (frame.Data.Length == 0 || frame.Data.Length > 1275) return;
+        if (frame.Data.Length == 0 || frame.Data.Length > VoiceFormat.MaxPacketBytes) return;
 
         byte[]? encoded = null;
         foreach (var other in Volatile.Read(ref _inCall))

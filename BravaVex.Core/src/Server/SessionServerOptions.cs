@@ -12,7 +12,7 @@ public sealed class SessionServerOptions
     public string SessionName { get; init; } = "Rhino session";
 
     /// <summary>TCP port to listen on.</summary>
-    public int Port { get; init; } = 7878;
+    public int Port { get; init; } = Defaults.SessionPort;
 
     /// <summary>If <see cref="Port"/> is taken, try this many following ports before giving up.</summary>
     public int PortAttempts { get; init; } = 10;

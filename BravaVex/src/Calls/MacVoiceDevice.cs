@@ -101,8 +101,8 @@ internal sealed class MacVoiceDevice : IVoiceDevice
             // A bad id leaves _helperId at 0, and Dispose then doesn't try to end the helper.
             int.TryParse(hello[1], NumberStyles.None, CultureInfo.InvariantCulture, out _helperId);
 
-            var frame = new short[960];           // what the microphone produced
-            var incoming = new short[960];        // what the others say, mixed
+            var frame = new short[VoiceFormat.FrameSamples];           // what the microphone produced
+            var incoming = new short[VoiceFormat.FrameSamples];        // what the others say, mixed
             var request = new byte[5 + FrameBytes];
             request[0] = Audio;
             BinaryPrimitives.WriteInt32LittleEndian(request.AsSpan(1), FrameBytes);

@@ -13,10 +13,10 @@ namespace BravaVex.Calls;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class WindowsVoiceDevice : IVoiceDevice
 {
-    private static readonly WaveFormat Format = new(48000, 16, 1);
+    private static readonly WaveFormat Format = new(VoiceFormat.SampleRate, 16, 1);
     private const int DefaultDevice = -1;
 
-    private readonly short[] _captured = new short[960];
+    private readonly short[] _captured = new short[VoiceFormat.FrameSamples];
     private int _capturedCount;
     private WaveInEvent? _microphone;
     private WaveOutEvent? _speakers;
@@ -43,7 +43,7 @@ internal sealed class WindowsVoiceDevice : IVoiceDevice
             // 20 ms buffers at 48 kHz mono give 960 samples each time, one frame per buffer when
             // the device keeps the size.
             _microphone = new WaveInEvent { DeviceNumber = DefaultDevice, WaveFormat = Format,
-                BufferMilliseconds = 20, NumberOfBuffers = 4 };
+                BufferMilliseconds = VoiceFormat.FrameMs, NumberOfBuffers = 4 };
             _microphone.DataAvailable += (_, e) => OnRecorded(e.Buffer, e.BytesRecorded, captured);
             _microphone.RecordingStopped += (_, e) =>
             {
@@ -90,11 +90,11 @@ internal sealed class WindowsVoiceDevice : IVoiceDevice
     private sealed class MixedSound : IWaveProvider
     {
         private readonly Action<short[]> _render;
-        private readonly short[] _frame = new short[960];
+        private readonly short[] _frame = new short[VoiceFormat.FrameSamples];
         /// <summary>
         /// Starts full, so the first Read asks for a mix right away.
         /// </summary>
-        private int _used = 960;      // nothing mixed yet
+        private int _used = VoiceFormat.FrameSamples;      // nothing mixed yet
 
         public MixedSound(Action<short[]> render) => _render = render;
 

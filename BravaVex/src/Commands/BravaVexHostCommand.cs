@@ -1,3 +1,4 @@
+using BravaVex.Core;
 using BravaVex.Sync;
 using Rhino;
 using Rhino.Commands;
@@ -24,7 +25,7 @@ public class BravaVexHostCommand : Command
         }
         string Name = SessionFlows.DefaultSessionName(doc);
         // Default 7878, limited to 1024 through 65535.
-        OptionInteger Port = new(7878, 1024, 65535); // registered ports only: 0 is the OS's business, not a choice
+        OptionInteger Port = new(Defaults.SessionPort, 1024, 65535); // registered ports only: 0 is the OS's business, not a choice
 
         // The "Port" option is offered together with the name so someone behind a
         // blocked default port can move the session somewhere else instead of

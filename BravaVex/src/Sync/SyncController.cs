@@ -1,5 +1,6 @@
 using Eto.Forms;
 using BravaVex.Calls;
+using BravaVex.Core;
 using BravaVex.Core.Client;
 using BravaVex.Core.Discovery;
 using BravaVex.Core.Net;
@@ -69,7 +70,7 @@ public sealed class SyncController : IDisposable
         if (_listener is not null) return;
         // Hosts announce themselves on this same port, so changing it here without changing it in
         // SyncSession would hide every session from discovery.
-        _listener = new BeaconListener(7877);
+        _listener = new BeaconListener(Defaults.DiscoveryPort);
         _listener.Start();
         // Discovery failing isn't fatal: the problem is kept for the panel and printed once, and
         // sessions can still be joined by address.

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using BravaVex.Calls;
+using BravaVex.Core;
 using BravaVex.Core.Client;
 using BravaVex.Core.Discovery;
 using BravaVex.Core.Net;
@@ -94,7 +95,7 @@ public sealed class SyncSession
             server.Warning += line => _serverLog.Enqueue(line);
             // The member count is read again on every broadcast through the lambda, so others see
             // it change. If the broadcaster can't start, hosting still goes on.
-            try { _beacon = new BeaconBroadcaster(() => BeaconFormat.Encode(server.SessionId, server.SessionName, Environment.MachineName, server.Port, server.MemberCount), 7877, null); _beacon.Start(); }
+            try { _beacon = new BeaconBroadcaster(() => BeaconFormat.Encode(server.SessionId, server.SessionName, Environment.MachineName, server.Port, server.MemberCount), Defaults.DiscoveryPort, null); _beacon.Start(); }
             catch (Exception ex) { _beacon?.Dispose(); _beacon = null; AddActivity($"The session isn't announced on the network ({ex.Message}): others join it by address.", ActivityKind.Warning); }
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
+using BravaVex.Core;
 using BravaVex.Core.Discovery;
 using BravaVex.Core.Net;
 using BravaVex.Sync;
@@ -346,7 +347,7 @@ public sealed class SyncPanel : Panel
     var name = string.IsNullOrWhiteSpace(_sessionName.Text)
       ? SessionFlows.DefaultSessionName(doc)
       : _sessionName.Text.Trim();
-    if (SessionFlows.Host(doc, name, 7878) == Rhino.Commands.Result.Success)
+    if (SessionFlows.Host(doc, name, Defaults.SessionPort) == Rhino.Commands.Result.Success)
       _sessionName.Text = "";
     _stale = true;
   }
