@@ -314,7 +314,7 @@ internal sealed class ReplicaEngine
     {
         // Outside a live session nothing is proposed, so this is true only when nothing is dirty
         // and false otherwise; dirty records stay queued for the first flush after going live.
-        if (!_live) return !_dirty.Count.Equals(0) ? false : true;
+        if (!_live) return _dirty.Count == 0;
         if (_dirty.Count == 0) return true;
 
         // Steps parent-first. Changed records are sent dependencies-first and deleted records

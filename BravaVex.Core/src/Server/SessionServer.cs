@@ -329,7 +329,7 @@ public sealed class SessionServer : IDisposable
         // A rejected patch extends things already in the project — pull the
         // base record in ahead of it, or the sender's client can't apply it.
         foreach (var refusal in Ordering.RefsFirst(rejected, r => r.Key,
-                     r => (IReadOnlyList<RecordKey>)(r.Current?.Refs ?? [])))
+                     r => r.Current?.Refs ?? []))
             from.Connection.Send(refusal);
     }
 
@@ -679,7 +679,7 @@ public sealed class SessionServer : IDisposable
 
     SavedState CaptureState() => new(SessionId, SessionName, _seq, LiveRecordsInOrder());
 
-    void SaveState(SessionServer.SavedState state)
+    void SaveState(SavedState state)
     {
         var path = _options.StatePath!;
         var tempPath = path + ".saving";

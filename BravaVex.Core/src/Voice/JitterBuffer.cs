@@ -99,9 +99,8 @@ public sealed class JitterBuffer
             _next = _waiting.Keys.First();
         }
 
-        if (_waiting.Remove(_next, out var next))
+        if (_waiting.Remove(_next, out packet))
         {
-            packet = next;
             _next++;
             _concealed = 0;
             return true;

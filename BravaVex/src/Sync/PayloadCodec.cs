@@ -669,7 +669,7 @@ internal static class PayloadCodec
 	/// <summary>
 	/// User text keys starting and ending with `$` are Rhino's own.
 	/// </summary>
-	static bool IsRhinosOwn(string key) => key.Length > 2 && key[0] == (char)0x24 && key[^1] == (char)0x24;
+	static bool IsRhinosOwn(string key) => key.Length > 2 && key[0] == '$' && key[^1] == '$';
 
 	static void WriteUserStrings(BinaryWriter w, NameValueCollection? strings, Func<string, string>? translate = null)
 	{

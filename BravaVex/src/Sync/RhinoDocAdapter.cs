@@ -589,13 +589,13 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         // "A" (depth 1) comes before "A::B" (depth 2).
         foreach (var layer in _doc.Layers.Where(l => !l.IsDeleted && !l.IsReference).OrderBy(Depth))
             keys.Add(new RecordKey(RecordKind.Layer, _ids.ToSession(RecordKind.Layer, layer.Id)));
-        var definitions = _doc.InstanceDefinitions.Where(d => d is not null && MayBeSynced(d)).ToList()!;
+        var definitions = _doc.InstanceDefinitions.Where(d => d is not null && MayBeSynced(d)).ToList();
         var nested = definitions.ToDictionary(d => d.Id,
             d => d.GetObjects().Select(o => o.Geometry).OfType<InstanceReferenceGeometry>()
                 .Select(i => new RecordKey(RecordKind.BlockDefinition, i.ParentIdefId)).ToArray());
         // Blocks are ordered so that a block nested in another is listed before the one that uses
         // it.
-        foreach (var block in BravaVex.Core.Protocol.Ordering.RefsFirst(
+        foreach (var block in Ordering.RefsFirst(
                      definitions, d => new RecordKey(RecordKind.BlockDefinition, d.Id), d => nested[d.Id]))
             keys.Add(new RecordKey(RecordKind.BlockDefinition, _ids.ToSession(RecordKind.BlockDefinition, block.Id)));
         // Every page before any object on it, so an object can say which page

@@ -70,7 +70,7 @@ internal static class SessionFlows
         // anything joins.
         if (probe.ProtocolVersion != 2)
         {
-            RhinoApp.WriteLine($"BravaVex: the session at {address} runs a different BravaVex version (protocol {probe.ProtocolVersion}, this one has {2}). Install the host's version.");
+            RhinoApp.WriteLine($"BravaVex: the session at {address} runs a different BravaVex version (protocol {probe.ProtocolVersion}, this one has 2). Install the host's version.");
             return Result.Cancel;
         }
 

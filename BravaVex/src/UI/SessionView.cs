@@ -217,7 +217,7 @@ sealed class SessionView
     private static string? FollowingText(SyncClient client, Guid leader)
     {
         // Guid.Empty stands for following nobody.
-        if (leader is { } id && id == Guid.Empty)
+        if (leader == Guid.Empty)
             return null;
         if (leader == client.ClientId)
             return "following you";
