@@ -103,9 +103,9 @@ internal sealed class MacVoiceDevice : IVoiceDevice
 
             var frame = new short[VoiceFormat.FrameSamples];           // what the microphone produced
             var incoming = new short[VoiceFormat.FrameSamples];        // what the others say, mixed
-            var request = new byte[5 + FrameBytes];
-            request[0] = Audio;
-            BinaryPrimitives.WriteInt32LittleEndian(request.AsSpan(1), FrameBytes);
+            var reply = new byte[5 + FrameBytes];
+            reply[0] = Audio;
+            BinaryPrimitives.WriteInt32LittleEndian(reply.AsSpan(1), FrameBytes);
 
             // Paced by the helper: one reply is written for each microphone frame, so playback
             // runs at the microphone's rate.
@@ -124,8 +124,8 @@ internal sealed class MacVoiceDevice : IVoiceDevice
                     render(incoming);
 
                     for (var i = 0; i < incoming.Length; i++)
-                        BinaryPrimitives.WriteInt16LittleEndian(request.AsSpan(5 + 2 * i), incoming[i]);
-                    stream.Write(request);
+                        BinaryPrimitives.WriteInt16LittleEndian(reply.AsSpan(5 + 2 * i), incoming[i]);
+                    stream.Write(reply);
                 }
                 else if (kind == Status)
                 {

@@ -40,7 +40,7 @@ internal sealed class PresenceConduit : DisplayConduit
     /// <summary>Height taken for the text of a panel, in pixels, before the padding.</summary>
     private const float TagHeight = 12;
 
-    private readonly SyncSession _Sync;
+    private readonly SyncSession _Session;
 
     private List<Highlight> _Highlights = new();
 
@@ -50,7 +50,7 @@ internal sealed class PresenceConduit : DisplayConduit
     /// </summary>
     private readonly Dictionary<Guid, Shape> _Shapes = new();
 
-    public PresenceConduit(SyncSession Sync) => _Sync = Sync;
+    public PresenceConduit(SyncSession Session) => _Session = Session;
 
     /// <summary>
     /// The highlights are fetched here rather than when the screen is drawn,
@@ -64,7 +64,7 @@ internal sealed class PresenceConduit : DisplayConduit
         // they selected on.
         foreach (Core.Client.RemoteUser User in Client.Users)
         {
-            Core.Protocol.CameraInfo? Eye = User.Camera;
+            Core.Protocol.CameraInfo? Camera = User.Camera;
             // The activity is added after a dot only when there is one, so a quiet user's label is
             // just the name.
             string What = User.Activity.Length > 0 ? " · " + User.Activity : "";
@@ -76,11 +76,11 @@ internal sealed class PresenceConduit : DisplayConduit
                 ClientId = User.Info.ClientId,
                 FollowsMe = SyncSession.LooksThrough(Client, User, Client.ClientId),
                 Fill = new DisplayMaterial(SyncController.ColorOf(User.Info), FillTransparency),
-                Eye = Eye is null ? null
-                    : Eye.IsPerspective ? new Point3d(Eye.Location.X, Eye.Location.Y, Eye.Location.Z)
-                                        : new Point3d(Eye.Target.X, Eye.Target.Y, Eye.Target.Z),
-                Target = Eye is { IsPerspective: true }
-                    ? new Point3d(Eye.Target.X, Eye.Target.Y, Eye.Target.Z)
+                Eye = Camera is null ? null
+                    : Camera.IsPerspective ? new Point3d(Camera.Location.X, Camera.Location.Y, Camera.Location.Z)
+                                           : new Point3d(Camera.Target.X, Camera.Target.Y, Camera.Target.Z),
+                Target = Camera is { IsPerspective: true }
+                    ? new Point3d(Camera.Target.X, Camera.Target.Y, Camera.Target.Z)
                     : null,
             };
 
@@ -263,14 +263,14 @@ internal sealed class PresenceConduit : DisplayConduit
     /// camera is yours then.
     /// </summary>
     private bool ShowsEye(Highlight H) =>
-        H.ClientId != _Sync.Following && !H.FollowsMe;
+        H.ClientId != _Session.Following && !H.FollowsMe;
 
     /// <summary>
     /// Views of other open documents belong to no session and fail this test.
     /// </summary>
     private bool IsSessionView(RhinoViewport? Viewport) =>
         Viewport?.ParentView?.Document?.RuntimeSerialNumber is { } Serial
-        && Serial == _Sync.Adapter.DocumentSerial;
+        && Serial == _Session.Adapter.DocumentSerial;
 
     /// <summary>
     /// What an object needs to be drawn as the thing is instead of its bounding

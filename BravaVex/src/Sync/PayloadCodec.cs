@@ -322,7 +322,7 @@ internal static class PayloadCodec
 	{
 		string json = r.ReadString();
 		GeometryBase? geometry = CommonObject.FromJSON(json) as GeometryBase;
-		var payload = new ObjectData
+		var data = new ObjectData
 		{
 			GeometryJson = json, Geometry = geometry ?? new Rhino.Geometry.Point(Point3d.Origin),
 			LayerId = Wire.ReadGuid(r), Name = r.ReadString(), ColorSource = r.ReadInt32(),
@@ -335,7 +335,7 @@ internal static class PayloadCodec
 		// Every field is still read when the geometry fails to parse, so a block decoder can move
 		// on to the next member; the placeholder point only satisfies the required property and
 		// never leaves this method.
-		return geometry == null ? null : payload;
+		return geometry == null ? null : data;
 	}
 
 	public static void ApplyAttributes(ObjectData data, ObjectAttributes a, RhinoDoc doc, int layerIndex,

@@ -25,7 +25,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
     private readonly Dictionary<Guid, string> _wantedLayerNames = [];
     private readonly Dictionary<Guid, string> _wantedBlockNames = [];
     private readonly HashSet<Guid> _adoptedLayers = [];
-    private readonly Dictionary<Guid, Dictionary<Guid, Change>> _waitingInstances = [];
+    private readonly Dictionary<Guid, Dictionary<Guid, Change>> _waitingObjects = [];
     private readonly Dictionary<Guid, byte[]> _seenLayouts = [];
     private readonly Dictionary<Guid, PayloadCodec.DetailData> _detailViews = [];
     private bool _layoutsApplied;
@@ -306,16 +306,16 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
 
     private void ObjectEdited(Guid localId, RhinoObject? obj)
     {
-        var ourselves = false;
+        var notSynced = false;
         try
         {
             // Grips, phantoms and block members are not synced objects; their events are dropped
             // here so no record is marked for them.
-            ourselves = obj is not null && (obj.ObjectType is ObjectType.Grip or ObjectType.Phantom ||
+            notSynced = obj is not null && (obj.ObjectType is ObjectType.Grip or ObjectType.Phantom ||
                                             obj.IsInstanceDefinitionGeometry);
         }
         catch (Exception) { }
-        if (ourselves) return;
+        if (notSynced) return;
         // The object is remembered as edited here even without a client, so a later remote change
         // to it still clears the undo.
         _touchedObjects.Add(localId);
@@ -332,12 +332,12 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         try
         {
             // An index outside the table is treated as no layer.
-            var index = e.LayerIndex >= 0 && e.LayerIndex < _doc.Layers.Count ? _doc.Layers[e.LayerIndex] : null;
+            var layer = e.LayerIndex >= 0 && e.LayerIndex < _doc.Layers.Count ? _doc.Layers[e.LayerIndex] : null;
             // A layer of a linked file is not this document's own to sync.
-            if (index is null || index.IsReference) return;
-            _touchedLayers.Add(index.Id);
+            if (layer is null || layer.IsReference) return;
+            _touchedLayers.Add(layer.Id);
             _client?.MarkDirty(new RecordKey(RecordKind.Layer,
-                _ids.ToSession(RecordKind.Layer, index.Id)));
+                _ids.ToSession(RecordKind.Layer, layer.Id)));
         }
         catch (Exception ex) { Notice?.Invoke("Missed a layer change (" + ex.Message + ")."); }
     }
@@ -350,13 +350,13 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         try
         {
             // An index outside the table is treated as no block.
-            var index = e.InstanceDefinitionIndex >= 0 && e.InstanceDefinitionIndex < _doc.InstanceDefinitions.Count
+            var definition = e.InstanceDefinitionIndex >= 0 && e.InstanceDefinitionIndex < _doc.InstanceDefinitions.Count
                 ? _doc.InstanceDefinitions[e.InstanceDefinitionIndex] : null;
             // A block a linked file defines is that file's own, not ours to send.
-            if (index is null || index.IsReference) return;
-            _touchedBlocks.Add(index.Id);
+            if (definition is null || definition.IsReference) return;
+            _touchedBlocks.Add(definition.Id);
             _client?.MarkDirty(new RecordKey(RecordKind.BlockDefinition,
-                _ids.ToSession(RecordKind.BlockDefinition, index.Id)));
+                _ids.ToSession(RecordKind.BlockDefinition, definition.Id)));
         }
         catch (Exception ex) { Notice?.Invoke("Missed a block definition change (" + ex.Message + ")."); }
     }
@@ -742,7 +742,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         // Someone else changing an object edited here makes the local undo unsafe.
         if (_touchedObjects.Contains(localId)) _clearUndo = true;
         // A newer version of this object replaces any copy still waiting for its block or page.
-        ForgetWaitingInstance(change.Key.Id);
+        ForgetWaitingObject(change.Key.Id);
         var existing = _doc.Objects.FindId(localId);
         // A deleted object is treated as absent, so an update adds it again.
         if (existing is not null && existing.IsDeleted) existing = null;
@@ -874,8 +874,8 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
     // An object whose block or page hasn't arrived yet is held until it has.
     private ApplyResult Wait(Guid neededSessionId, Change change)
     {
-        if (!_waitingInstances.TryGetValue(neededSessionId, out var held))
-            _waitingInstances[neededSessionId] = held = [];
+        if (!_waitingObjects.TryGetValue(neededSessionId, out var held))
+            _waitingObjects[neededSessionId] = held = [];
         // Keyed by the change's own id, so a later version of the same object replaces an earlier
         // one waiting for the same thing.
         held[change.Key.Id] = change;
@@ -892,10 +892,10 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         if (!_doc.Objects.Purge(existing)) _doc.Objects.Delete(existing, true, true);
     }
 
-    private void ForgetWaitingInstance(Guid sessionId)
+    private void ForgetWaitingObject(Guid sessionId)
     {
-        foreach (var inside in _waitingInstances.Values)
-            inside.Remove(sessionId);
+        foreach (var held in _waitingObjects.Values)
+            held.Remove(sessionId);
     }
 
     private int LayerIndexFor(Guid layerSessionId)
@@ -925,7 +925,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         if (change.Deleted)
         {
             // Objects waiting for a deleted block are dropped, since it will not arrive.
-            _waitingInstances.Remove(change.Key.Id);
+            _waitingObjects.Remove(change.Key.Id);
             if (existing is null) return ApplyResult.Applied;
             _wantedBlockNames.Remove(existing.Id);
             // Instances of it are deleted by the session's own records.
@@ -985,7 +985,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
                 _wantedBlockNames[existing.Id] = data.Name;
         }
         // Objects of this block that arrived before it did can now be added.
-        if (_waitingInstances.Remove(change.Key.Id, out var held))
+        if (_waitingObjects.Remove(change.Key.Id, out var held))
             foreach (var instance in held.Values)
                 ApplyObject(instance);
         return ApplyResult.Applied;
@@ -1173,9 +1173,9 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         _sessionStyles.Add(localId);
         // Read back what is now in the document: any field this edition drops
         // would otherwise send the same style again on every check.
-        var added2 = FindStyle(kind, localId);
-        if (added2 is not null)
-            _seenStyles[new RecordKey(kind, localId)] = EncodeStyle(kind, added2);
+        var stored = FindStyle(kind, localId);
+        if (stored is not null)
+            _seenStyles[new RecordKey(kind, localId)] = EncodeStyle(kind, stored);
         return ApplyResult.Applied;
     }
 
@@ -1264,7 +1264,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         _layoutsApplied = true; // the numbers are sorted out after the table settles
         if (change.Deleted)
         {
-            _waitingInstances.Remove(change.Key.Id);
+            _waitingObjects.Remove(change.Key.Id);
             if (existing is null) { _knownLayouts.Remove(localId); return ApplyResult.Applied; }
             // Objects still on the page must leave it first.
             if (HasObjectsOn(localId)) return ApplyResult.DeferredRetry;
@@ -1307,7 +1307,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         }
         _wantedPageNumbers[existing.MainViewport.Id] = data.PageNumber;
         // Objects that were arriving before their page did are added now.
-        if (_waitingInstances.Remove(change.Key.Id, out var waiting))
+        if (_waitingObjects.Remove(change.Key.Id, out var waiting))
             foreach (var instance in waiting.Values)
                 ApplyObject(instance);
         return ApplyResult.Applied;

@@ -29,10 +29,10 @@ internal static class SessionFlows
     {
         // A model is in at most one session, so hosting is refused before the licence check or any
         // network work.
-        var inSession = Sync.SessionFor(doc);
-        if (inSession is not null)
+        var existing = Sync.SessionFor(doc);
+        if (existing is not null)
         {
-            RhinoApp.WriteLine($"BravaVex: this model is already in session \"{inSession.Name}\". Host another model, or run BravaVexLeave first.");
+            RhinoApp.WriteLine($"BravaVex: this model is already in session \"{existing.Name}\". Host another model, or run BravaVexLeave first.");
             return Result.Nothing;
         }
         if (!Licensed()) return Result.Failure;
@@ -99,15 +99,15 @@ internal static class SessionFlows
         {
             // An empty session takes its model from this side, so the open model is used as it is,
             // blank or not, as long as it is in no session.
-            var host_doc = usable ?? OpenNewModel();
-            if (host_doc is null)
+            var seedDoc = usable ?? OpenNewModel();
+            if (seedDoc is null)
             {
                 RhinoApp.WriteLine("BravaVex: no model is free for the session and a new one couldn't be made, so you didn't join.");
                 return Result.Cancel;
             }
             // ReferenceEquals tells whether the open model was used or OpenNewModel made one.
-            RhinoApp.WriteLine($"BravaVex: \"{probe.SessionName}\" ({people}) has no model yet: uploading {(ReferenceEquals(host_doc, doc) ? "this one" : "a new, empty one")} into it.");
-            Sync.Join(host_doc, host, port, JoinMode.Seed, probe.SessionName, probe.SessionId);
+            RhinoApp.WriteLine($"BravaVex: \"{probe.SessionName}\" ({people}) has no model yet: uploading {(ReferenceEquals(seedDoc, doc) ? "this one" : "a new, empty one")} into it.");
+            Sync.Join(seedDoc, host, port, JoinMode.Seed, probe.SessionName, probe.SessionId);
             return Result.Success;
         }
 
@@ -115,9 +115,9 @@ internal static class SessionFlows
         // unmodified, empty model is used; anything else gets a fresh one.
         var inBlank = usable is not null && IsBlank(usable);
         RhinoApp.WriteLine($"BravaVex: opening \"{probe.SessionName}\" ({people}) in {(inBlank ? "this untitled model" : "a new model")}…");
-        var doc_ = inBlank ? usable! : OpenNewModel();
-        if (doc_ is null) { RhinoApp.WriteLine("BravaVex: no new model was opened, so you didn't join."); return Result.Failure; }
-        Sync.Join(doc_, host, port, JoinMode.Adopt, probe.SessionName, probe.SessionId);
+        var adoptDoc = inBlank ? usable! : OpenNewModel();
+        if (adoptDoc is null) { RhinoApp.WriteLine("BravaVex: no new model was opened, so you didn't join."); return Result.Failure; }
+        Sync.Join(adoptDoc, host, port, JoinMode.Adopt, probe.SessionName, probe.SessionId);
         return Result.Success;
     }
 

@@ -76,16 +76,16 @@ public sealed class SyncSession
         client.ChatChanged += Raise;
         // Counts the call's members as last seen, so the prompt below is printed only when a call
         // starts from empty and we aren't in it.
-        int inCall = 0;
+        int membersSeen = 0;
         client.CallChanged += () =>
         {
-            var now = client.CallMembers;
-            if (inCall == 0 && now.Count > 0 && !client.InCall)
+            var members = client.CallMembers;
+            if (membersSeen == 0 && members.Count > 0 && !client.InCall)
             {
-                var names = now.Select(m => client.Users.FirstOrDefault(u => u.Info.ClientId == m.ClientId)?.Info.Name ?? "Someone").ToList();
+                var names = members.Select(m => client.Users.FirstOrDefault(u => u.Info.ClientId == m.ClientId)?.Info.Name ?? "Someone").ToList();
                 RhinoApp.WriteLine($"{Prefix}: {string.Join(", ", names)} {(names.Count == 1 ? "is" : "are")} in a call. Join it with BravaVexCall, or Join call in the panel.");
             }
-            inCall = now.Count;
+            membersSeen = members.Count;
             Raise();
         };
         client.ChatReceived += line => { if (!line.Mine) RhinoApp.WriteLine($"BravaVex chat{NameSuffix} · {line.Name}: {line.Text}"); };
