@@ -1,5 +1,4 @@
 using System;
-using Concentus;
 
 namespace BravaVex.Core.Client;
 

@@ -56,7 +56,7 @@ internal sealed class ReplicaEngine
     /// <summary>
     /// Each record's <b>committed</b> state — the last thing this client is known to agree with the
     /// server about. It is the baseline that every outgoing proposal is compared against, and write
-    /// amplification is judged relative to it ([authoring-spec] §5.1). It is seeded at join from the
+    /// amplification is judged relative to it. It is seeded at join from the
     /// snapshot and updated from every change applied, and holds any link references so an unchanged
     /// record whose links moved still counts as changed.
     /// </summary>
@@ -251,7 +251,7 @@ internal sealed class ReplicaEngine
                     _shadow[change.Key] = Shadow.Of(change);
 
                     // A record the editor has already changed since this client dialled in is not
-                    // overwritten: its next flush proposes its own content and wins ([authoring-spec] §5).
+                    // overwritten: its next flush proposes its own content and wins.
                     // A record it has not touched is then re-read and compared, so one that already
                     // matches the snapshot costs no write.
                     if (!_dirty.Contains(change.Key))

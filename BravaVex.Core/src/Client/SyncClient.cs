@@ -89,8 +89,7 @@ public sealed class SyncClient : IDisposable
     /// <summary>While joining or receiving, how far along the host's document is, 0..1.</summary>
     public double JoinProgress => _engine.JoinProgress;
 
-    /// <summary>The host's commands already received but not yet applied to the local document;
-    /// they are applied a bounded batch per <see cref="Tick"/>.</summary>
+    /// <summary>Changes you've sent that the host hasn't echoed back yet.</summary>
     public int PendingCount => _engine.PendingCount;
 
     /// <summary>Records you've changed that haven't been sent to the host yet.</summary>

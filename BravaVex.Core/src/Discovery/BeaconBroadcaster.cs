@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 namespace BravaVex.Core.Discovery;
 
-/// <summary>Host side of the beacon (ADR-0004): re-announces the active session on the discovery
+/// <summary>Host side of the beacon: re-announces the active session on the discovery
 /// port until stopped.</summary>
 public sealed class BeaconBroadcaster : IDisposable
 {

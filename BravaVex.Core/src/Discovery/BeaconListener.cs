@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 namespace BravaVex.Core.Discovery;
 
-/// <summary>Client side of the beacon (ADR-0004): collects the sessions announced on the LAN.</summary>
+/// <summary>Client side of the beacon: collects the sessions announced on the LAN.</summary>
 public sealed class BeaconListener : IDisposable
 {
     private readonly int _discoveryPort;
@@ -21,7 +21,7 @@ public sealed class BeaconListener : IDisposable
     public event Action? SessionsChanged;
 
     /// <summary>Non-null when the listening socket couldn't be opened — the UI should say so rather
-    /// than silently showing an empty list (ADR-0007).</summary>
+    /// than silently showing an empty list.</summary>
     public string? Problem { get; private set; }
 
     public void Start()
@@ -49,7 +49,7 @@ public sealed class BeaconListener : IDisposable
 
     /// <summary>The currently-heard sessions, one per session, fresh ones only.
     /// Same session at several addresses (dual-homed host) collapses to one entry with a
-    /// sensible default address (ADR-0007). A session whose address went stale (host moved
+    /// sensible default address. A session whose address went stale (host moved
     /// networks, session restarted) yields to a newer announcement of the same session.</summary>
     public IReadOnlyList<SessionBeacon> Sessions
     {
@@ -57,7 +57,7 @@ public sealed class BeaconListener : IDisposable
         {
             // With a 2 s announcement period, about three consecutive beacons must be lost before
             // a session drops out of the list.
-            var cutoff = DateTime.UtcNow - TimeSpan.FromSeconds(7); // ~3.5 missed announcements
+            var cutoff = DateTime.UtcNow - TimeSpan.FromSeconds(7);
             return _heard.Values
                 .Where(b => b.LastHeardUtc >= cutoff)
                 .GroupBy(b => b.SessionId)

@@ -46,7 +46,7 @@ public sealed class FramedConnection : IDisposable
         _client = client;
         // Edits are small and frequent, so Nagle's delay would hold each one back waiting for
         // more.
-        _client.NoDelay = true;   // edits are small and frequent; don't let Nagle hold them back
+        _client.NoDelay = true;
         _stream = client.GetStream();
         // This is captured now because after Close the socket can no longer report it.
         RemoteEndPoint = client.Client.RemoteEndPoint;

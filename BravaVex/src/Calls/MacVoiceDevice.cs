@@ -164,7 +164,7 @@ internal sealed class MacVoiceDevice : IVoiceDevice
         using var process = Process.Start(open) ?? throw new InvalidOperationException("Couldn't run open.");
         // Stderr is read before waiting; a full pipe would block open and the wait would time out.
         // Stdout is redirected but never read.
-        var error = process.StandardError.ReadToEndAsync();    // read while waiting, so the pipe never fills
+        var error = process.StandardError.ReadToEndAsync();
         if (!process.WaitForExit(15_000))
             throw new TimeoutException("BravaVexVoice.app didn't open.");
         if (process.ExitCode != 0)

@@ -75,7 +75,7 @@ internal static class PayloadCodec
 		{
 			// Math.Round can leave a negative zero, which writes different bytes than positive
 			// zero; the comparison below folds both to 0.0 so equal views encode identically.
-			double r = Math.Round(x, digits); // Boundary epsilon (-0.0000 vs 0.0000)!
+			double r = Math.Round(x, digits);
 
 			return r == 0 ? 0.0 : r;
 		}

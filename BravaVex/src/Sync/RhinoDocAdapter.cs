@@ -201,7 +201,6 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         // The camera changes on every poll while someone is zooming: it is
         // read at most every 200 ms.
         var now = Environment.TickCount64;
-        // The camera is read at most every 200 ms; between reads the last reading is sent.
         if (now - _lastCameraRead > 200)
         {
             _lastCameraRead = now;
@@ -827,7 +826,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         {
             // Replace swaps in a new object instance under the same id, so the reference taken
             // before it is stale and the attributes must go onto the instance found again here.
-            existing = _doc.Objects.FindId(existing.Id); // the replaced object is a new instance
+            existing = _doc.Objects.FindId(existing.Id);
             if (existing is null) return ApplyResult.Applied;
         }
         _doc.Objects.ModifyAttributes(existing, attributes, quiet: true);
@@ -1050,7 +1049,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         if (style is null) return null;
         // A style read for the session is claimed, so a same-named incoming style does not take it
         // over.
-        _sessionStyles.Add(style.Id); // the name search in ApplyStyle must not take it
+        _sessionStyles.Add(style.Id);
         var refs = new List<RecordKey>();
         if (style is DimensionStyle d)
         {
@@ -1116,7 +1115,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
                 {
                     // The new style takes the session id as its own, so session and local ids
                     // match from here on and child styles that name it as their parent find it.
-                    style.Id = change.Key.Id; // child styles name it in their ParentId
+                    style.Id = change.Key.Id;
                     var added = _doc.DimStyles.Add(style, false);
                     // An add that fails returns a negative index and leaves the id empty.
                     localId = added < 0 ? Guid.Empty : _doc.DimStyles.FindIndex(added)?.Id ?? Guid.Empty;
@@ -1261,7 +1260,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         var existing = FindLayout(localId);
         // Page numbers are not set while pages are being added, because a number beyond the pages
         // that exist so far does not hold; EndApply sorts them out once this is set.
-        _layoutsApplied = true; // the numbers are sorted out after the table settles
+        _layoutsApplied = true;
         if (change.Deleted)
         {
             _waitingObjects.Remove(change.Key.Id);
@@ -1466,8 +1465,6 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
                     // cannot name a detail that no longer exists.
                     if (resized != Guid.Empty && resized != detail.Id)
                     {
-                        // The transformed frame has a new id: the session id
-                        // maps to it from now on.
                         _ids.Map(RecordKind.Object, sessionId, resized);
                         _onLayout.Remove(detail.Id);
                         _detailViews.Remove(detail.Id);
@@ -1511,7 +1508,6 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
         // while it is locked.
         if (detail.DetailGeometry is { IsProjectionLocked: true } geometry)
         {
-            // The view cannot change while its projection is locked.
             geometry.IsProjectionLocked = false;
             detail.CommitChanges();
         }
@@ -1598,7 +1594,7 @@ internal sealed class RhinoDocAdapter : IDocumentAdapter, PayloadCodec.ISessionI
             added.Name = FreeLayerName(parentId, data.Name, Guid.Empty);
             // The layer is given the session id itself, so both sides use one id for it and the
             // map below records an identity.
-            added.Id = change.Key.Id; // same ids on both sides from now on
+            added.Id = change.Key.Id;
             var index = _doc.Layers.Add(added);
             if (index < 0) return ApplyResult.Failed;
             var layer = _doc.Layers[index];

@@ -282,7 +282,7 @@ internal static class StyleCodec
                 case 'c': w.Write(((Color)value).ToArgb()); break;
                 // Every enum widens to a 64-bit integer, whatever its underlying type;
                 // ApplySettings turns it back with Enum.ToObject.
-                default: w.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture)); break; // enum, via its underlying type
+                default: w.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture)); break;
             }
         }
     }
@@ -332,7 +332,7 @@ internal static class StyleCodec
                 var converted = tag == 'e' ? Enum.ToObject(prop.PropertyType, (long)value) : value;
                 // Comparing first leaves equal values unset, so applying the same style twice sets
                 // nothing the second time.
-                if (!Equals(prop.GetValue(target), converted)) // only what differs is set
+                if (!Equals(prop.GetValue(target), converted))
                     prop.SetValue(target, converted);
             }
             catch (Exception)
