@@ -20,18 +20,18 @@ public sealed class SessionServerOptions
     /// <summary>Interface to listen on. <see cref="IPAddress.Any"/> accepts connections on every network.</summary>
     public IPAddress BindAddress { get; init; } = IPAddress.Any;
 
-    /// <summary>Where the authority keeps its copy of the rows and the identities it knows. Null keeps
+    /// <summary>Where the server keeps its copy of the session and its records. Null keeps
     /// everything in memory, which is what a throwaway session wants.</summary>
     public string StatePath { get; init; }
 
-    /// <summary>How often that copy is rewritten while writes are coming in. A row gained within a
+    /// <summary>How often that copy is rewritten while writes are coming in. A record gained within a
     /// session is otherwise lost the moment that session stops.</summary>
     public TimeSpan SaveInterval { get; init; } = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// A session whose host sends no heartbeat for this long is presumed dead (crashed, hard-closed,
-    /// or had their network taken) and is reclaimed: the record is removed and the seat it held is
-    /// freed. A live host heartbeats well inside this window, so this rarely fires for the alive.
+    /// A member who sends nothing for this long is presumed dead (crashed, hard-closed, or had their
+    /// network taken) and is dropped from the session. A live client pings well inside this window,
+    /// so this rarely fires for the alive.
     /// </summary>
     public TimeSpan ClientTimeout { get; init; } = TimeSpan.FromSeconds(30);
 
